@@ -6,15 +6,6 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Drawing;
 
-internal static class Program {
-    [STAThread]
-    private static void Main() {
-        Application.EnableVisualStyles();
-        Application.SetCompatibleTextRenderingDefault(false);
-        Application.Run(new TachoPilotContext());
-    }
-}
-
 internal sealed class TachoPilotContext : ApplicationContext {
     private const string DashboardUrl = "http://127.0.0.1:4180/#dashboard";
     private const string StatusUrl = "http://127.0.0.1:4180/api/status";
