@@ -37,17 +37,22 @@ public class TruckyTests
         });
     }
 
-    [Fact]
-    public void RestartMenuReplacesTheConnector()
+    [Theory]
+    [InlineData(typeof(TruckyContext))]
+    [InlineData(typeof(TachoPilotContext))]
+    public void RestartMenuReplacesTheConnector(Type type)
     {
         Run(context =>
         {
             int oldId = Connector(context).Id;
+            var watch = Stopwatch.StartNew();
             Click(context, "Relancer le connecteur");
-            Assert.False(Running(oldId));
+            // The restart runs off the UI thread: the click returns before the new connector answers.
+            Assert.True(watch.ElapsedMilliseconds < 500);
+            Assert.True(Wait(() => !Running(oldId) && Get("/api/status", out _) == 200, 30));
+            Wait(() => false, 2); // lets the restart's own poll see the new connector before the quit
             Assert.NotEqual(oldId, Connector(context).Id);
-            Assert.Equal(200, Get("/api/status", out _));
-        });
+        }, type);
     }
 
     [Fact]
@@ -61,6 +66,21 @@ public class TruckyTests
             Assert.True(Wait(() => Get("/api/status", out _) == 200, 30));
             Assert.NotEqual(old, Connector(context));
         });
+    }
+
+    [Theory]
+    [InlineData(typeof(TruckyContext))]
+    [InlineData(typeof(TachoPilotContext))]
+    public void HealthCheckStartsNoSecondConnectorBesideOneThatHangs(Type type)
+    {
+        Run(context =>
+        {
+            Process hung = Connector(context);
+            Process.Start("kill", "-STOP " + hung.Id).WaitForExit();
+            Wait(() => false, 15); // a health check meanwhile finds the stopped connector silent
+            hung.Kill(); // frees the port, even where the context has lost this process
+            Assert.Same(hung, Connector(context));
+        }, type);
     }
 
     [Fact]
@@ -99,10 +119,11 @@ public class TruckyTests
         });
     }
 
-    // Starts the context as Program does, waits for the dashboard to be opened, runs the job, quits.
-    private void Run(Action<TruckyContext> job)
+    // Starts the context (by default TruckyContext, as Program does), waits for the dashboard to be
+    // opened, runs the job, quits.
+    private void Run(Action<ApplicationContext> job, Type type = null)
     {
-        var context = new TruckyContext();
+        var context = (ApplicationContext)Activator.CreateInstance(type ?? typeof(TruckyContext));
         try
         {
             Assert.True(Wait(() => Opened() == 1, 30));
@@ -120,20 +141,20 @@ public class TruckyTests
         return File.ReadAllLines(openedUrls).Count(url => url == "http://127.0.0.1:4180/#dashboard");
     }
 
-    private static void Click(TruckyContext context, string text)
+    private static void Click(ApplicationContext context, string text)
     {
         var trayIcon = (NotifyIcon)Field(context, "trayIcon");
         trayIcon.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(item => item.Text == text).PerformClick();
     }
 
-    private static Process Connector(TruckyContext context)
+    private static Process Connector(ApplicationContext context)
     {
         return (Process)Field(context, "connectorProcess");
     }
 
-    private static object Field(TruckyContext context, string name)
+    private static object Field(ApplicationContext context, string name)
     {
-        return typeof(TruckyContext).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(context);
+        return context.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(context);
     }
 
     private static bool Running(int id)

@@ -24,6 +24,7 @@ internal sealed class TruckyContext : ApplicationContext
     private readonly NotifyIcon trayIcon;
     private readonly Timer healthTimer;
     private Process connectorProcess;
+    private readonly object connectorLock = new object();
 
     public TruckyContext()
     {
@@ -53,7 +54,7 @@ internal sealed class TruckyContext : ApplicationContext
             Items =
             {
                 { "Ouvrir Trucky", null, delegate { OpenDashboard(); } },
-                { "Relancer le connecteur", null, delegate { RestartConnector(); } },
+                { "Relancer le connecteur", null, delegate { ThreadPool.QueueUserWorkItem(delegate { RestartConnector(); }); } },
                 new ToolStripSeparator(),
                 { "Quitter", null, delegate { ExitThread(); } }
             }
@@ -93,13 +94,17 @@ internal sealed class TruckyContext : ApplicationContext
     {
         try
         {
-            // The old process must be killed first. Otherwise EnsureConnector sees the
-            // still-running connector online and starts nothing new.
-            if (connectorProcess != null && !connectorProcess.HasExited)
+            // The old process must be killed first and its exit awaited. Otherwise EnsureConnector
+            // sees the still-running connector online and starts nothing new.
+            lock (connectorLock)
             {
-                connectorProcess.Kill();
-                connectorProcess.Dispose();
-                connectorProcess = null;
+                if (connectorProcess != null && !connectorProcess.HasExited)
+                {
+                    connectorProcess.Kill();
+                    connectorProcess.WaitForExit();
+                    connectorProcess.Dispose();
+                    connectorProcess = null;
+                }
             }
             EnsureConnector();
             trayIcon.ShowBalloonTip(2000, "Trucky", "Connecteur relancé.", ToolTipIcon.Info);
@@ -164,7 +169,11 @@ internal sealed class TruckyContext : ApplicationContext
         psi.UseShellExecute = false;
         psi.CreateNoWindow = true;
         psi.WindowStyle = ProcessWindowStyle.Hidden;
-        connectorProcess = Process.Start(psi);
+        // A connector of ours that still runs, even without answering, is not started twice.
+        lock (connectorLock)
+        {
+            if (connectorProcess == null || connectorProcess.HasExited) connectorProcess = Process.Start(psi);
+        }
     }
 
     private static void OpenDashboard()

@@ -12,6 +12,7 @@ internal sealed class TachoPilotContext : ApplicationContext {
     private readonly NotifyIcon trayIcon;
     private readonly System.Windows.Forms.Timer healthTimer;
     private Process connectorProcess;
+    private readonly object connectorLock = new object();
 
     public TachoPilotContext() {
         trayIcon = new NotifyIcon();
@@ -24,7 +25,8 @@ internal sealed class TachoPilotContext : ApplicationContext {
         healthTimer = new System.Windows.Forms.Timer();
         healthTimer.Interval = 10000;
         // Every 10 s the status endpoint is probed, and a new connector is started when it does
-        // not answer. Failures here are swallowed, including a missing script.
+        // not answer and none of ours still runs. Failures here are swallowed, including a
+        // missing script.
         healthTimer.Tick += (sender, args) => KeepConnectorAlive();
         healthTimer.Start();
 
@@ -39,7 +41,7 @@ internal sealed class TachoPilotContext : ApplicationContext {
         return new ContextMenuStrip {
             Items = {
                 { "Ouvrir TachoPilot", null, (sender, args) => OpenDashboard() },
-                { "Relancer le connecteur", null, (sender, args) => RestartConnector() },
+                { "Relancer le connecteur", null, (sender, args) => ThreadPool.QueueUserWorkItem(delegate { RestartConnector(); }) },
                 new ToolStripSeparator(),
                 { "Quitter", null, (sender, args) => this.ExitThread() }
             }
@@ -68,12 +70,15 @@ internal sealed class TachoPilotContext : ApplicationContext {
 
     private void RestartConnector() {
         try {
-            // Only a connector this app started and that is still running is killed. In every
-            // other case EnsureConnector decides from the status probe alone.
-            if (connectorProcess != null && !connectorProcess.HasExited) {
-                connectorProcess.Kill();
-                connectorProcess.Dispose();
-                connectorProcess = null;
+            // Only a connector this app started and that is still running is killed, and its exit
+            // awaited. In every other case EnsureConnector decides from the status probe alone.
+            lock (connectorLock) {
+                if (connectorProcess != null && !connectorProcess.HasExited) {
+                    connectorProcess.Kill();
+                    connectorProcess.WaitForExit();
+                    connectorProcess.Dispose();
+                    connectorProcess = null;
+                }
             }
             EnsureConnector();
             trayIcon.ShowBalloonTip(2000, "TachoPilot", "Connecteur relancé.", ToolTipIcon.Info);
@@ -132,7 +137,10 @@ internal sealed class TachoPilotContext : ApplicationContext {
         psi.CreateNoWindow = true;
         psi.WindowStyle = ProcessWindowStyle.Hidden;
 
-        connectorProcess = Process.Start(psi);
+        // A connector of ours that still runs, even without answering, is not started twice.
+        lock (connectorLock) {
+            if (connectorProcess == null || connectorProcess.HasExited) connectorProcess = Process.Start(psi);
+        }
     }
 
     private static void OpenDashboard() {
